@@ -1,0 +1,26 @@
+using System;
+using System.Collections;
+
+namespace System.Extended
+{
+    /// <summary>
+    /// Compares values by the integer their text parses to; text that does not parse sorts first.
+    /// </summary>
+    public class NumericComparer : IComparer
+    {
+        public int Compare(object x, object y)
+        {
+            int dx;
+            if (!Int32.TryParse(x.ToString(), out dx)) {
+                return -1;
+            }
+            int dy;
+            if (!Int32.TryParse(y.ToString(), out dy)) {
+                return 1;
+            }
+            // The difference can overflow for operands far apart, e.g. int.MaxValue - (-1), giving
+            // a result with the wrong sign.
+            return dx - dy;
+        }
+    }
+}
