@@ -82,7 +82,7 @@ namespace System.Extended {
         public override void Write(Int16 value) {
             // BinaryWriter already writes little-endian, so only big-endian needs the bytes
             // swapped.
-            if (this.Endian == Endian.little) base.Write(value);
+            if (this.Endian == Endian.Little) base.Write(value);
             else {
                 // BitConverter uses the machine's byte order; reversing yields big-endian on
                 // little-endian hardware, e.g. 0x0102 becomes 01 02.
@@ -93,7 +93,7 @@ namespace System.Extended {
         } // Write.
 
         public override void Write(Int32 value) {
-            if (this.Endian == Endian.little) base.Write(value);
+            if (this.Endian == Endian.Little) base.Write(value);
             else {
                 Byte[] bytes = BitConverter.GetBytes(value);
                 Array.Reverse(bytes);
@@ -102,7 +102,7 @@ namespace System.Extended {
         } // Write.
 
         public override void Write(Int64 value) {
-            if (this.Endian == Endian.little) base.Write(value);
+            if (this.Endian == Endian.Little) base.Write(value);
             else {
                 Byte[] bytes = BitConverter.GetBytes(value);
                 Array.Reverse(bytes);
@@ -111,7 +111,7 @@ namespace System.Extended {
         } // Write.
 
         public override void Write(UInt16 value) {
-            if (this.Endian == Endian.little) base.Write(value);
+            if (this.Endian == Endian.Little) base.Write(value);
             else {
                 Byte[] bytes = BitConverter.GetBytes(value);
                 Array.Reverse(bytes);
@@ -120,7 +120,7 @@ namespace System.Extended {
         } // Write.
 
         public override void Write(UInt32 value) {
-            if (this.Endian == Endian.little) base.Write(value);
+            if (this.Endian == Endian.Little) base.Write(value);
             else {
                 Byte[] bytes = BitConverter.GetBytes(value);
                 Array.Reverse(bytes);
@@ -129,7 +129,7 @@ namespace System.Extended {
         } // Write.
 
         public override void Write(UInt64 value) {
-            if (this.Endian == Endian.little) base.Write(value);
+            if (this.Endian == Endian.Little) base.Write(value);
             else {
                 Byte[] bytes = BitConverter.GetBytes(value);
                 Array.Reverse(bytes);
@@ -138,7 +138,7 @@ namespace System.Extended {
         } // Write.
 
         public override void Write(Single value) {
-            if (this.Endian == Endian.little) base.Write(value);
+            if (this.Endian == Endian.Little) base.Write(value);
             else {
                 Byte[] bytes = BitConverter.GetBytes(value);
                 Array.Reverse(bytes);
@@ -147,7 +147,7 @@ namespace System.Extended {
         } // Write.
 
         public override void Write(Double value) {
-            if (this.Endian == Endian.little) base.Write(value);
+            if (this.Endian == Endian.Little) base.Write(value);
             else {
                 Byte[] bytes = BitConverter.GetBytes(value);
                 Array.Reverse(bytes);

@@ -15,7 +15,9 @@ namespace System.Extended
     public enum Endian
     {
         Little,
-        Big
+        Big,
+        // What BinaryReader and BinaryWriter use.
+        SystemDefault = Little
     }
 
     public enum IOType
