@@ -30,6 +30,12 @@ namespace UpdateEnt
 			InitializeComponent();
 		}
 
+		[STAThread]
+		static void Main()
+		{
+			Application.Run(new UpdateEnt());
+		}
+
 		public bool UnRarFile(string Path, string RarName)
 		{
 			string RamPath;
@@ -158,6 +164,7 @@ namespace UpdateEnt
 			textBox1.ForeColor = SystemColors.ControlText;
 			btnNext.ForeColor = SystemColors.ControlText;
 			btnNext.UseVisualStyleBackColor = true;
+			btnNext.Enabled = true;
 
 			switch (page)
 			{
