@@ -23,8 +23,8 @@ namespace System.Extended {
         private Boolean _justFocused;
         private Boolean _checkIfExist;
         private IOType _IOType;
-        private Color _doesExist;
-        private Color _doesNotExist;
+        private Color _doesExist = SystemColors.Window;
+        private Color _doesNotExist = Color.IndianRed;
 
         /// <summary>
         /// Constructor.

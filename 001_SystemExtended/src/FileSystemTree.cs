@@ -406,7 +406,8 @@ namespace System.Extended
 
         private object[] DefaultParseFileInfoForDataGridView(FileInfo fileInfo)
         {
-            return new object[] { fileInfo.Name };
+            // The first cell is left to the row number.
+            return new object[] { null, fileInfo.Name };
         }
 
         private void ChangeFocusedTreeNode_Async(TreeNode node)

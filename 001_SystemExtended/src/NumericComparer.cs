@@ -18,9 +18,7 @@ namespace System.Extended
             if (!Int32.TryParse(y.ToString(), out dy)) {
                 return 1;
             }
-            // The difference can overflow for operands far apart, e.g. int.MaxValue - (-1), giving
-            // a result with the wrong sign.
-            return dx - dy;
+            return dx.CompareTo(dy);
         }
     }
 }
