@@ -1,0 +1,109 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Tests
+{
+    public class UpdateEntTests : IDisposable
+    {
+        private readonly string dir;
+        private readonly global::UpdateEnt.UpdateEnt wizard;
+
+        /// <summary>
+        /// Load reads the process's own command line, so the wizard is shown without it and given
+        /// what Load would set from the main program's arguments.
+        /// </summary>
+        public UpdateEntTests()
+        {
+            dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            File.WriteAllLines(Path.Combine(dir, "notes.txt"), new[] { "Fixed one thing", "Added another" });
+            wizard = new global::UpdateEnt.UpdateEnt();
+            wizard.Load -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), wizard, "UpdateEnt_Load");
+            Reflect.Set(wizard, "progParams", new[] { "UpdateEnt.exe", "4242", dir + "\\update.zip", Path.Combine(dir, "notes.txt"), "http://localhost/notes,Release notes", "--again" });
+            Reflect.Set(wizard, "workDir", dir);
+            wizard.Show();
+        }
+
+        public void Dispose()
+        {
+            wizard.Dispose();
+            Directory.Delete(dir, true);
+        }
+
+        private T Control<T>(string name)
+        {
+            return (T)Reflect.Get(wizard, name);
+        }
+
+        private void Click(string button)
+        {
+            Reflect.Call(wizard, button + "_Click", null, EventArgs.Empty);
+        }
+
+        [Fact]
+        public void LoadPutsTheVersionIntoTheTitle()
+        {
+            Version version = typeof(global::UpdateEnt.UpdateEnt).Assembly.GetName().Version;
+            Assert.True(Environment.GetCommandLineArgs().Length >= 5, "with fewer arguments Load shows a message box");
+            try
+            {
+                Reflect.Call(wizard, "UpdateEnt_Load", null, EventArgs.Empty);
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                // Load goes on to read the test host's own arguments as the main program's.
+            }
+            Assert.Equal("Entity Updater v" + version.Major + "." + version.Minor, Control<Label>("lblEntityUpdater").Text);
+            Assert.Equal(new Size(192, 338), Control<PictureBox>("pictureBox").Image.Size);
+        }
+
+        [Fact]
+        public void NextShowsTheReleaseNotesAndTheLink()
+        {
+            Click("btnNext");
+            ListBox list = Control<ListBox>("listBox1");
+            LinkLabel link = Control<LinkLabel>("linkLabel");
+            Assert.True(list.Visible);
+            Assert.Equal(new object[] { "Fixed one thing", "Added another" }, list.Items.Cast<object>());
+            Assert.True(link.Visible);
+            Assert.Equal("Release notes", link.Text);
+            Assert.Equal("http://localhost/notes", link.Links[0].LinkData);
+        }
+
+        [Fact]
+        public void WithNoArchiverRegisteredTheInstancesPageOffersItsDownloadInsteadOfInstall()
+        {
+            Click("btnNext");
+            Click("btnNext");
+            Button next = Control<Button>("btnNext");
+            LinkLabel link = Control<LinkLabel>("linkLabel");
+            Assert.Equal("&Install", next.Text);
+            Assert.False(next.Enabled);
+            Assert.True(link.Visible);
+            Assert.Equal(link.Text, link.Links[0].LinkData);
+            Assert.Empty(Control<ListBox>("listBox1").Items);
+        }
+
+        [Fact]
+        public void BackReturnsToThePreviousPageWithNextEnabled()
+        {
+            Click("btnNext");
+            Click("btnNext");
+            Click("btnBack");
+            Button next = Control<Button>("btnNext");
+            Assert.Equal("&Next", next.Text);
+            Assert.True(next.Enabled);
+            Assert.Equal(2, Control<ListBox>("listBox1").Items.Count);
+            Assert.True(Control<Button>("btnBack").Enabled);
+
+            Click("btnBack");
+            Assert.False(Control<Button>("btnBack").Enabled);
+            Assert.False(Control<ListBox>("listBox1").Visible);
+        }
+    }
+}
