@@ -4,13 +4,17 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Tests
 {
     public class UpdateEntTests : IDisposable
     {
+        private const string ArchiverKey = @"WinRAR\Shell\Open\Command";
         private readonly string dir;
+        private readonly string missingKey;
+        private readonly object archiver;
         private readonly global::UpdateEnt.UpdateEnt wizard;
 
         /// <summary>
@@ -19,6 +23,20 @@ namespace Tests
         /// </summary>
         public UpdateEntTests()
         {
+            // The archiver's registration lasts on the machine: note the first key of its path
+            // that is missing, or the command, so that Dispose leaves it as it was.
+            string[] keys = ArchiverKey.Split('\\');
+            for (int i = 1; i <= keys.Length && missingKey == null; i++)
+            {
+                string path = string.Join("\\", keys, 0, i);
+                using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(path))
+                {
+                    if (key == null)
+                        missingKey = path;
+                    else if (i == keys.Length)
+                        archiver = key.GetValue("");
+                }
+            }
             dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(dir);
             File.WriteAllLines(Path.Combine(dir, "notes.txt"), new[] { "Fixed one thing", "Added another" });
@@ -33,6 +51,19 @@ namespace Tests
         {
             wizard.Dispose();
             Directory.Delete(dir, true);
+            if (missingKey != null)
+                Registry.ClassesRoot.DeleteSubKeyTree(missingKey, false);
+            else
+                RegisterArchiver(archiver);
+        }
+
+        private static void RegisterArchiver(object command)
+        {
+            using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(ArchiverKey))
+            {
+                if (command != null)
+                    key.SetValue("", command);
+            }
         }
 
         private T Control<T>(string name)
@@ -76,8 +107,21 @@ namespace Tests
         }
 
         [Fact]
+        public void WithAnArchiverRegisteredTheInstancesPageOffersInstall()
+        {
+            RegisterArchiver("archiver \"%1\"");
+            Click("btnNext");
+            Click("btnNext");
+            Button next = Control<Button>("btnNext");
+            Assert.Equal("&Install", next.Text);
+            Assert.True(next.Enabled);
+            Assert.False(Control<LinkLabel>("linkLabel").Visible);
+        }
+
+        [Fact]
         public void WithNoArchiverRegisteredTheInstancesPageOffersItsDownloadInsteadOfInstall()
         {
+            Registry.ClassesRoot.DeleteSubKeyTree(ArchiverKey, false);
             Click("btnNext");
             Click("btnNext");
             Button next = Control<Button>("btnNext");
@@ -92,6 +136,7 @@ namespace Tests
         [Fact]
         public void BackReturnsToThePreviousPageWithNextEnabled()
         {
+            Registry.ClassesRoot.DeleteSubKeyTree(ArchiverKey, false);
             Click("btnNext");
             Click("btnNext");
             Click("btnBack");
