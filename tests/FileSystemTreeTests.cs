@@ -83,6 +83,51 @@ namespace Tests
         }
 
         [Fact]
+        public void SelectingAnotherFolderWhileFilesAreListedListsThatFolder()
+        {
+            File.WriteAllText(Path.Combine(dir, "A", "in-a.txt"), "a");
+            TreeNode folderA = tree.Nodes.Add(Path.Combine(dir, "A"));
+            bool reselected = false;
+            tree.Initialise(list, delegate(FileInfo file)
+            {
+                // The user's click on A reaches the tree while the first folder is still listed.
+                if (!reselected)
+                    tree.BeginInvoke((MethodInvoker)delegate { tree.SelectedNode = folderA; });
+                reselected = true;
+                return new object[] { null, file.Name };
+            }, ".txt");
+            tree.SelectedNode = tree.Nodes.Add(dir);
+            Assert.True(reselected);
+            Assert.Same(folderA, tree.SelectedNode);
+            Assert.Equal(new[] { "in-a.txt" }, Rows().Select(row => row[1]));
+        }
+
+        [Fact]
+        public void AFolderThatCannotBeListedLeavesTheTreeReady()
+        {
+            tree.Initialise(list, null, ".txt");
+            tree.SelectedNode = tree.Nodes.Add(Path.Combine(dir, "deleted"));
+            Assert.False(tree.IsBusyRetrievingFiles);
+        }
+
+        [Fact]
+        public void WithoutAFileListSelectingStillRaisesAfterSelect()
+        {
+            TreeNode selected = null;
+            tree.AfterSelect += (sender, e) => selected = e.Node;
+            tree.SelectedNode = tree.Nodes.Add(dir);
+            Assert.Same(tree.SelectedNode, selected);
+        }
+
+        [Fact]
+        public void DisposingTheTreeDisposesItsWatcher()
+        {
+            FileSystemWatcher watcher = (FileSystemWatcher)Reflect.Get(tree, "Watcher");
+            form.Dispose();
+            Assert.Throws<ObjectDisposedException>(() => watcher.Path = dir);
+        }
+
+        [Fact]
         public void AGivenParserFillsTheCellsAfterTheRowNumber()
         {
             tree.Initialise(list, file => new object[] { "first", file.Length, null }, ".txt", ".log");

@@ -1,3 +1,4 @@
+using System;
 using System.Extended;
 using System.Linq;
 using System.Windows.Forms;
@@ -42,6 +43,19 @@ namespace Tests
             ExListView list = List(new[] { "7", "x" }, new[] { "n/a", "y" }, new[] { "-1", "z" });
             Assert.Equal(new[] { "n/a", "-1", "7" }, ClickColumn(list, 0));
             Assert.Equal(new[] { "7", "-1", "n/a" }, ClickColumn(list, 0));
+        }
+
+        [Fact]
+        public void ManyRowsWithTextOrNoCellInTheColumnSortFirst()
+        {
+            string[][] rows = Enumerable.Range(1, 40).Select(i => i % 2 == 0 ? new[] { i.ToString(), "name" + i } : new[] { "n/a" }).ToArray();
+            ExListView list = List(rows);
+            string[] numbers = rows.Where(row => row.Length == 2).Select(row => row[0]).ToArray();
+            string[] blanks = Enumerable.Repeat("n/a", 20).ToArray();
+            Assert.Equal(blanks.Concat(numbers), ClickColumn(list, 0));
+
+            Reflect.Call(list, "OnColumnClick", new ColumnClickEventArgs(1));
+            Assert.Equal(blanks.Concat(numbers.OrderBy(number => "name" + number, StringComparer.OrdinalIgnoreCase)), list.Items.Cast<ListViewItem>().Select(item => item.Text));
         }
 
         [Fact]

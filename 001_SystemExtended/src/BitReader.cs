@@ -154,9 +154,8 @@ namespace System.Extended
             }
             this.BaseStream.Position = mpos;
             char[] val = Encoding.ASCII.GetChars(this.ReadBytes(ct));
-            // Steps past the terminator so that the next read starts after it. At the stream's end
-            // with no terminator this moves one byte past the end.
-            this.BaseStream.Position += 1;
+            // Steps past the terminator, if one was found, so that the next read starts after it.
+            if (pos != stLen) this.BaseStream.Position += 1;
             Array.Reverse(val);
             return new string(val);
         }

@@ -105,6 +105,14 @@ namespace System.Extended
             _init = true;
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            // The drive-wide watcher would otherwise go on raising events for a disposed tree.
+            if (disposing)
+                Watcher.Dispose();
+            base.Dispose(disposing);
+        }
+
         /// <summary>
         /// Builds the drive root node with a placeholder child, adds it to the tree, then expands
         /// it so its first level of folders loads.
@@ -211,10 +219,15 @@ namespace System.Extended
         protected override void OnAfterSelect(TreeViewEventArgs e)
         {
             if (_fileList == null)
+            {
+                base.OnAfterSelect(e);
                 return;
+            }
 
             // Files are loaded on a worker while messages are pumped, so the list is filled before
-            // AfterSelect listeners run.
+            // AfterSelect listeners run. A folder selected meanwhile waits for the running load.
+            while (bgw_GetFiles.IsBusy)
+                Application.DoEvents();
             bgw_GetFiles.RunWorkerAsync(e.Node);
             while (bgw_GetFiles.IsBusy)
                 Application.DoEvents();
@@ -226,25 +239,29 @@ namespace System.Extended
         private void bgw_GetFiles_DoWork(object sender, DoWorkEventArgs e)
         {
             _isBusyRetrievingFiles = true;
-
-            ClearDataGridViewRows_Async();
-
-            TreeNode node = e.Argument as TreeNode;
-            if (node != null)
+            try
             {
-                FileInfo[] files = GetFilesFromDirectory(node.FullPath);
-                for (int i = 0; i < files.Length; i++)
+                ClearDataGridViewRows_Async();
+
+                TreeNode node = e.Argument as TreeNode;
+                if (node != null)
                 {
-                    object[] values = _fileInfoParser(files[i]);
-                    AddDataGridViewRow_Async(files[i], values);
+                    FileInfo[] files = GetFilesFromDirectory(node.FullPath);
+                    for (int i = 0; i < files.Length; i++)
+                    {
+                        object[] values = _fileInfoParser(files[i]);
+                        AddDataGridViewRow_Async(files[i], values);
+                    }
+
+                    // A null row marks the end of the list and makes the columns resize to their
+                    // contents once, not after every row.
+                    AddDataGridViewRow_Async(null, null);
                 }
-
-                // A null row marks the end of the list and makes the columns resize to their
-                // contents once, not after every row.
-                AddDataGridViewRow_Async(null, null);
             }
-
-            _isBusyRetrievingFiles = false;
+            finally
+            {
+                _isBusyRetrievingFiles = false;
+            }
         }
 
         /// <summary>
@@ -374,11 +391,16 @@ namespace System.Extended
                     Win32.SHGFI_ICON | (iconType == IconType.Large ? Win32.SHGFI_LARGEICON : Win32.SHGFI_SMALLICON));
                 Icon ico = Icon.FromHandle(shfi.hIcon);
 
-                AddIcon_Async(ico);
+                lock (IconsList)
+                {
+                    // The image list keeps its own copy, so the shell's icon handle is freed.
+                    AddIcon_Async(ico);
+                    Win32.DestroyIcon(shfi.hIcon);
 
-                // The new icon was just appended, so its index is the last one; every call adds an
-                // icon, even for repeated paths.
-                return IconsList.Images.Count - 1;
+                    // The new icon was just appended, so its index is the last one; every call adds
+                    // an icon, even for repeated paths.
+                    return IconsList.Images.Count - 1;
+                }
             }
             catch
             {
@@ -675,6 +697,7 @@ namespace System.Extended
 
                                         if (file.FullName == e.FullPath)
                                         {
+                                            file.Refresh();
                                             object[] values = _fileInfoParser(file);
                                             UpdateDataGridViewRow_Async(i, values);
                                             break;
@@ -833,6 +856,9 @@ namespace System.Extended
                                 ref SHFILEINFO psfi,
                                 uint cbSizeFileInfo,
                                 uint uFlags);
+
+            [DllImport("user32.dll")]
+            public static extern bool DestroyIcon(IntPtr hIcon);
         }
 
         private delegate void RemoveTreeNodeCallback(TreeNode node);

@@ -43,12 +43,12 @@ namespace System.Extended
         public int Compare(object x, object y)
         {
             ListViewItem listviewX = x as ListViewItem;
-            // An item too short to have the sort column is always placed before one that has it,
-            // whatever the order.
-            if (listviewX.SubItems.Count <= _columnToSort) {
-                return -1;
-            }
             ListViewItem listviewY = y as ListViewItem;
+            // An item too short to have the sort column is always placed before one that has it,
+            // whatever the order; two such items are equal.
+            if (listviewX.SubItems.Count <= _columnToSort) {
+                return listviewY.SubItems.Count <= _columnToSort ? 0 : -1;
+            }
             if (listviewY.SubItems.Count <= _columnToSort) {
                 return 1;
             }

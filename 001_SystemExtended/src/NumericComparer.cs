@@ -11,10 +11,10 @@ namespace System.Extended
         public int Compare(object x, object y)
         {
             int dx;
-            if (!Int32.TryParse(x.ToString(), out dx)) {
-                return -1;
-            }
             int dy;
+            if (!Int32.TryParse(x.ToString(), out dx)) {
+                return Int32.TryParse(y.ToString(), out dy) ? -1 : 0;
+            }
             if (!Int32.TryParse(y.ToString(), out dy)) {
                 return 1;
             }
