@@ -1,8 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -131,6 +133,26 @@ namespace Tests
             Assert.True(link.Visible);
             Assert.Equal(link.Text, link.Links[0].LinkData);
             Assert.Empty(Control<ListBox>("listBox1").Items);
+        }
+
+        [Fact]
+        public void CloseRestartsTheMainProgramWithItsArgumentsWhenReloadIsChecked()
+        {
+            // The main program's stand-in writes the arguments it gets, one a line.
+            string restart = Path.Combine(dir, "entity.exe"), received = Path.Combine(dir, "args.txt");
+            File.WriteAllText(restart, "#!/bin/sh\nprintf '%s\\n' \"$@\" > " + received + ".part && mv " + received + ".part " + received + "\n");
+            Process.Start("chmod", "+x " + restart).WaitForExit();
+            Reflect.Set(wizard, "progParams", new[] { "UpdateEnt.exe", "4242", dir + "\\update.zip", "", "", "--again", "two words", "C:\\Data\\" });
+            Reflect.Set(wizard, "page", 4);
+            Reflect.Call(wizard, "doPage", 4);
+            Control<CheckBox>("checkBox").Visible = true;
+            Click("btnNext");
+
+            DateTime end = DateTime.Now.AddSeconds(10);
+            while (!File.Exists(received) && DateTime.Now < end)
+                Thread.Sleep(50);
+            Assert.Equal(new[] { "--again", "two words", "C:\\Data\\" }, File.ReadAllLines(received));
+            Assert.True(wizard.IsDisposed);
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 namespace UpdateEnt
@@ -65,7 +66,8 @@ namespace UpdateEnt
 				Process prStartProcess=new Process();
 				prStartProcess.StartInfo=psiStartInfo;
 				prStartProcess.Start();
-				return true;
+				prStartProcess.WaitForExit();
+				return prStartProcess.ExitCode==0;
 			}   
 			catch(Exception ex)
 			{
@@ -124,9 +126,9 @@ namespace UpdateEnt
 			}
 
 			Process[] processInfo=Process.GetProcessesByName("Entity");
-			try
+			for(int i=0;i<processInfo.Length;i++)
 			{
-				for(int i=0;i<processInfo.Length;i++)
+				try
 				{
 					for(int x=0;x<processInfo[i].Modules.Count;x++)
 					{
@@ -142,8 +144,8 @@ namespace UpdateEnt
 						}
 					}
 				}
+				catch {}
 			}
-			catch {}
 
 			listBox1.ResumeLayout();
 
@@ -189,8 +191,8 @@ namespace UpdateEnt
 						if(readme!=null)
 						{
 							StreamReader reader = File.OpenText(readme);
-							while(!reader.EndOfStream) listBox1.Items.Add(reader.ReadLine());
-							reader.Close();
+							try { while(!reader.EndOfStream) listBox1.Items.Add(reader.ReadLine()); }
+							finally { reader.Close(); }
 						}
 						if(link!=null)
 						{
@@ -233,6 +235,7 @@ namespace UpdateEnt
 						{
 							RegistryKey rarPath=Registry.ClassesRoot.OpenSubKey("WinRAR\\Shell\\Open\\Command");
 							rarPath.GetValue("");
+							rarPath.Close();
 							linkLabel.Visible=false;
 							btnNext.Enabled=true;
 						}
@@ -293,7 +296,8 @@ namespace UpdateEnt
 					{
 						string args="";
 						for(int i=5;i<progParams.Length;i++)
-							args+=progParams[i]+" ";
+							//quoted whole, with the backslashes before a quote or the end doubled
+							args+="\""+Regex.Replace(Regex.Replace(progParams[i],@"(\\*)""",@"$1$1\"""),@"(\\+)$","$1$1")+"\" ";
 						Process.Start(workDir+"\\entity.exe",args);
 					}
 					Close();
