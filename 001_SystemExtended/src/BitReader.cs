@@ -10,8 +10,8 @@ namespace System.Extended
     /// </summary>
     public class BitReader : BinaryReader
     {
-        private Endian __endian__ = Endian.SystemDefault;
-        public Endian Endian { get { return this.__endian__; } set { this.__endian__ = value; } }
+        private Endian _endian = Endian.SystemDefault;
+        public Endian Endian { get { return this._endian; } set { this._endian = value; } }
 
         /// <summary>
         /// The file is opened for read and write, and shared for both, so other handles may change

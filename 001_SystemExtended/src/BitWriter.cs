@@ -5,10 +5,10 @@ namespace System.Extended {
 
     public class BitWriter : BinaryWriter {
 
-        private Endian __endian__;
+        private Endian _endian;
         public Endian Endian {
-            get { return __endian__; }
-            set { __endian__ = value; }
+            get { return _endian; }
+            set { _endian = value; }
         }
 
         /// <summary>
