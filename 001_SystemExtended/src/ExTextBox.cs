@@ -199,36 +199,29 @@ namespace System.Extended {
         /// </summary>
         /// <param name="e">EventArgs.</param>
         protected override void OnTextChanged(EventArgs e) {
-            // Restrictions.
-            Boolean state = true;
-
             // Check for IO.
             if (_checkIfExist) {
                 // Existence depends on path type.
-                Boolean state2 = false;
-                // Any IOType value other than File or Directory leaves state2 false, so the box
-                // shows the does-not-exist colour.
+                Boolean pathExists = false;
+                // Any IOType value other than File or Directory leaves pathExists false, so the
+                // box shows the does-not-exist colour.
                 switch (_IOType) {
                     // Check file.
                     case System.Extended.IOType.File:
                         // File.Exists returns false for an empty, invalid or inaccessible path
                         // instead of throwing, so typing never raises from here.
-                        state2 = File.Exists(this.Text);
+                        pathExists = File.Exists(this.Text);
                         break;
 
                     // Check directory.
                     case System.Extended.IOType.Directory:
-                        state2 = System.IO.Directory.Exists(this.Text);
+                        pathExists = System.IO.Directory.Exists(this.Text);
                         break;
                 } // Switch for _IOType.
 
                 // Show right colour for exists/doesn't exist.
-                if (state2) {
-                    // state is always true at this point, so this reduces to the outer check on
-                    // state2.
-                    if (state2 == state) {
-                        this.BackColor = _doesExist;
-                    }
+                if (pathExists) {
+                    this.BackColor = _doesExist;
                 } else {
                     this.BackColor = _doesNotExist;
                 }
