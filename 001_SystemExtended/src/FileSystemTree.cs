@@ -119,10 +119,10 @@ namespace System.Extended
         /// </summary>
         private void bgw_Initialise_DoWork(object sender, DoWorkEventArgs e)
         {
-            string exePath = Path.GetPathRoot(Application.ExecutablePath);
-            int nIndex = GetIcon(exePath, IconType.Small);
+            string rootPath = Path.GetPathRoot(Application.ExecutablePath);
+            int nIndex = GetIcon(rootPath, IconType.Small);
 
-            TreeNode tree_Drive = CreateTreeNode_Async(exePath, nIndex);
+            TreeNode tree_Drive = CreateTreeNode_Async(rootPath, nIndex);
             // The placeholder must be in place before expanding, otherwise BeforeExpand finds no
             // placeholder and loads nothing.
             WaitOn(AddTreeNode_Async(tree_Drive, (TreeNode)this.NullNode.Clone()));
@@ -361,7 +361,7 @@ namespace System.Extended
             {
                 // Compared by reference: the same node object must be selected, not just one with
                 // the same text.
-                return (object)node == (object)SelectedNode;
+                return node == SelectedNode;
             }
         }
 
