@@ -79,10 +79,10 @@ namespace System.Extended
         /// </summary>
         public void AutoResizeColumnsEx(int columnIndex, ColumnHeaderAutoResizeStyleEx headerAutoResize, bool resizeLastColumnToEnd)
         {
-            int colsiz = this.Columns.Count - 1;
-            // No columns means there is nothing to size, and colsiz would index past the
+            int lastColumn = this.Columns.Count - 1;
+            // No columns means there is nothing to size, and lastColumn would index past the
             // collection below.
-            if (colsiz == -1) {
+            if (lastColumn == -1) {
                 return;
             }
             ColumnHeaderAutoResizeStyle tempResizeStyle;
@@ -102,7 +102,7 @@ namespace System.Extended
                             {
                                 // The last column is skipped here because it is stretched to fill
                                 // the remaining width after the switch.
-                                if (resizeLastColumnToEnd && lnPos == colsiz) {
+                                if (resizeLastColumnToEnd && lnPos == lastColumn) {
                                     break;
                                 }
                                 charsize = this.Columns[lnPos].Text.Length;
@@ -130,14 +130,14 @@ namespace System.Extended
                     if (resizeLastColumnToEnd)
                     {
                         // A width of -2 makes the column fill out to the control's right edge.
-                        this.Columns[colsiz].Width = -2;
+                        this.Columns[lastColumn].Width = -2;
                     }
                     break;
                 default:
                     // When the last column is asked for and is to be stretched, stretching
                     // replaces any other sizing.
-                    if (resizeLastColumnToEnd && columnIndex == colsiz) {
-                        this.Columns[colsiz].Width = -2;
+                    if (resizeLastColumnToEnd && columnIndex == lastColumn) {
+                        this.Columns[lastColumn].Width = -2;
                         break;
                     }
                     switch (headerAutoResize)
