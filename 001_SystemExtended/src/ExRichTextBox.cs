@@ -43,7 +43,7 @@ namespace System.Extended {
             this._rightClickContextMenu.Items.Add(this._rightClickPasteItem =
                 new System.Windows.Forms.ToolStripMenuItem("Paste", null, new System.EventHandler(
                     rightClickContextMenu_pasteItem_Click)));
-            this._rightClickContextMenu.Opening += new System.ComponentModel.CancelEventHandler(_rightClickContextMenu_DropDownOpening);
+            this._rightClickContextMenu.Opening += new System.ComponentModel.CancelEventHandler(_rightClickContextMenu_Opening);
             this.ContextMenuStrip = _rightClickContextMenu;
         }
 
@@ -86,7 +86,7 @@ namespace System.Extended {
             }
         }
 
-        private void _rightClickContextMenu_DropDownOpening(object sender, System.ComponentModel.CancelEventArgs e) {
+        private void _rightClickContextMenu_Opening(object sender, System.ComponentModel.CancelEventArgs e) {
             // Cut and Paste would change the text, so they are hidden for read-only boxes; Copy
             // stays available.
             this._rightClickCutItem.Visible = !this.ReadOnly;
