@@ -39,27 +39,27 @@ namespace UpdateEnt
 
 		public bool UnRarFile(string Path, string RarName)
 		{
-			string RamPath;
+			string RarExePath;
 			try
 			{
 				if(!Path.EndsWith("\\")) Path += "\\";
 				RegistryKey rarPath=Registry.ClassesRoot.OpenSubKey("WinRAR\\Shell\\Open\\Command");
 				object rarPathValue=rarPath.GetValue("");
-				RamPath=rarPathValue.ToString();
+				RarExePath=rarPathValue.ToString();
 				rarPath.Close();
 				int i=0;
-				if(RamPath[0]=='"')
+				if(RarExePath[0]=='"')
 				{
-					i=RamPath.IndexOf('"',2);
+					i=RarExePath.IndexOf('"',2);
 				}
-				i=RamPath.IndexOf(' ',i);
+				i=RarExePath.IndexOf(' ',i);
 				if(i>-1)
 				{
-					RamPath=RamPath.Substring(0,i);   
+					RarExePath=RarExePath.Substring(0,i);   
 				}           
 				string strParameter=" X -ap\"Entity 2.1\" -o+ -x\"Entity 2.1\\UpdateEnt.exe\" \"" + RarName + "\" \"" + Path + "\"";
 				ProcessStartInfo psiStartInfo= new ProcessStartInfo();
-				psiStartInfo.FileName=RamPath;
+				psiStartInfo.FileName=RarExePath;
 				psiStartInfo.Arguments=strParameter;
 				psiStartInfo.WindowStyle=ProcessWindowStyle.Normal;
 				psiStartInfo.WorkingDirectory=Path;
