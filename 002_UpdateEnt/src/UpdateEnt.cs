@@ -102,7 +102,7 @@ namespace UpdateEnt
 
 		private int checkRunningInstances( Boolean killAll )
 		{
-			Boolean isActive = true;
+			Boolean noneRunning = true;
 			listBox1.SuspendLayout();
 
 			for(int i = listBox1.Items.Count-1; i>=0;i--)
@@ -134,7 +134,7 @@ namespace UpdateEnt
 					{
 						if( processInfo[i].Modules[x].FileName.Substring(0,processInfo[i].Modules[x].FileName.LastIndexOf("\\")) == workDir)
 						{
-							isActive=false;
+							noneRunning=false;
 							string filePath = processInfo[i].MainModule.FileName;
 							if(listBox1.Items.IndexOf(  "["+processInfo[i].Id+"] "+filePath ) == -1)
 							{
@@ -149,7 +149,7 @@ namespace UpdateEnt
 
 			listBox1.ResumeLayout();
 
-			if(!isActive)
+			if(!noneRunning)
 			{
 				if(!listBox1.Visible) 
 					listBox1.Visible = true;
