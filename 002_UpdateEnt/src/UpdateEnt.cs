@@ -87,8 +87,8 @@ namespace UpdateEnt
 			else
 			{
 				try	{
-					Process test = Process.GetProcessById(Int32.Parse(progParams[1]));
-					if (test.MainModule.FileVersionInfo.ProductName.ToLower() != "entity") isEnt=false;
+					Process mainProcess = Process.GetProcessById(Int32.Parse(progParams[1]));
+					if (mainProcess.MainModule.FileVersionInfo.ProductName.ToLower() != "entity") isEnt=false;
 				} catch {}
 			}
 			if(!isEnt)
